@@ -37,7 +37,10 @@ Path.Combine(
 
 
 
-        private const string ManifestUrl = "https://download.northwindrealm.example/manifest.json";
+        private static readonly string DownloadUrl =
+            Environment.GetEnvironmentVariable("NORTHWIND_DOWNLOAD_URL") ?? "https://download.northwindrealm.example/";
+
+        private static readonly string ManifestUrl = DownloadUrl + "manifest.json";
 
         private readonly HttpClient httpClient = new HttpClient
         {
@@ -416,7 +419,7 @@ Path.Combine(
             }
 
             var encodedUrlPath = EncodeUrlPath(normalizedPath);
-            var url = "https://download.northwindrealm.example/" + encodedUrlPath;
+            var url = DownloadUrl + encodedUrlPath;
 
             var temporaryPath = localPath + ".tmp";
 
