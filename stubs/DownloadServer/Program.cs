@@ -18,19 +18,24 @@ namespace CaldaDor.Stubs
 
             var app = WebApplication.CreateBuilder(args[..^1]).Build();
 
-            // El manifest se calcula de nuevo en cada petición
-            app.MapGet("/manifest.json", () => new
+            // El manifest se calcula de nuevo en cada petición; la versión es la fecha del archivo más reciente
+            app.MapGet("/manifest.json", () =>
             {
-                Version = "1.14.2",
-                Generated = DateTime.UtcNow.ToString("o"),
-                Files = Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
-                    .Order(StringComparer.Ordinal)
-                    .Select(path => new
-                    {
-                        Path = Path.GetRelativePath(folder, path).Replace(Path.DirectorySeparatorChar, '/'),
-                        Size = new FileInfo(path).Length,
-                        Sha256 = CalculateSha256(path)
-                    })
+                var paths = Directory.GetFiles(folder, "*", SearchOption.AllDirectories);
+
+                return new
+                {
+                    Version = paths.Select(File.GetLastWriteTimeUtc).DefaultIfEmpty().Max().ToString("yyyyMMddHHmmss"),
+                    Generated = DateTime.UtcNow.ToString("o"),
+                    Files = paths
+                        .Order(StringComparer.Ordinal)
+                        .Select(path => new
+                        {
+                            Path = Path.GetRelativePath(folder, path).Replace(Path.DirectorySeparatorChar, '/'),
+                            Size = new FileInfo(path).Length,
+                            Sha256 = CalculateSha256(path)
+                        })
+                };
             });
 
             // Cada archivo por su ruta; uno que no existe responde 404
