@@ -12,9 +12,9 @@ namespace CaldaDor
         [GeneratedCode("PresentationBuildTasks", "10.0.11.0")]
         public static void Main()
         {
-            var bootstrapper = new App();
-            bootstrapper.InitializeComponent();
-            bootstrapper.Run();
+            var app = new App();
+            app.InitializeComponent();
+            app.Run();
         }
 
         [DebuggerNonUserCode]
