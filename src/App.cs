@@ -1,6 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
-using System.Diagnostics;
 using System.Windows;
 
 namespace CaldaDor
@@ -8,8 +6,6 @@ namespace CaldaDor
     public class App : Application
     {
         [STAThread]
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "10.0.11.0")]
         public static void Main()
         {
             var app = new App();
@@ -17,11 +13,9 @@ namespace CaldaDor
             app.Run();
         }
 
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "10.0.11.0")]
         public void InitializeComponent()
         {
-            base.StartupUri = new Uri("MainWindow.xaml", UriKind.Relative);
+            StartupUri = new Uri("MainWindow.xaml", UriKind.Relative);
         }
     }
 }
