@@ -404,11 +404,9 @@ Path.Combine(
             int currentFile,
             int totalFiles)
         {
-            var normalizedPath = manifestFile.Path;
-
             var localPath = Path.Combine(
                 ClientRoot,
-                normalizedPath.Replace('/', Path.DirectorySeparatorChar)
+                manifestFile.Path.Replace('/', Path.DirectorySeparatorChar)
             );
 
             var localFolder = Path.GetDirectoryName(localPath);
@@ -418,7 +416,7 @@ Path.Combine(
                 Directory.CreateDirectory(localFolder);
             }
 
-            var encodedUrlPath = EncodeUrlPath(normalizedPath);
+            var encodedUrlPath = EncodeUrlPath(manifestFile.Path);
             var url = DownloadUrl + encodedUrlPath;
 
             var temporaryPath = localPath + ".tmp";
@@ -521,9 +519,7 @@ Path.Combine(
                     continue;
                 }
 
-                bool needs = await Task.Run(() => NeedsUpdate(file));
-
-                if (needs)
+                if (await Task.Run(() => NeedsUpdate(file)))
                 {
                     filesToUpdate.Add(file);
                 }
